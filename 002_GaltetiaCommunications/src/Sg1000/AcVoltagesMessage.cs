@@ -1,11 +1,9 @@
 using System;
 using System.Diagnostics;
 using log4net;
-using Galtetia.Communications.Interface;
 using Peek.Common;
 using Peek.Common.Gui.ViewModel;
 using Peek.Devices.DataCollection.ADR;
-using Peek.Protocol;
 using SG1000ReporterDesktopApplication.Enums;
 
 namespace Galtetia.Communications.Sg1000

@@ -3,8 +3,6 @@ using Galtetia.Communications.Ethernet;
 using Peek.Common;
 using Peek.Common.Gui.ViewModel;
 using Peek.Devices.DataCollection.ADR;
-using Peek.Devices.DataCollection.ADR.ADL;
-using Peek.Protocol;
 using NotifyPropertyChangedBase = Peek.Common.NotifyPropertyChangedBase;
 
 namespace Galtetia.Communications.Sg1000

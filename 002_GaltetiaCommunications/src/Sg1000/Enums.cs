@@ -37,4 +37,31 @@ namespace Galtetia.Communications.Sg1000
         Voltage110 = 110,
         Voltage220 = 220
     }
+
+    /// <summary>
+    /// State of the link to the unit; NotConnected is the default. EthernetTcp, EthernetUdp and
+    /// Usb name the transport of a live connection.
+    /// </summary>
+    public enum SgConnectionState
+    {
+        NotConnected = 0,
+        Connecting,
+        Connected,
+        Listening,
+        Disconnecting,
+        Disconnected,
+        EthernetTcp,
+        EthernetUdp,
+        Usb
+    }
+
+    /// <summary>
+    /// Whether the device has a link and whether a multi-step read is under way on it.
+    /// </summary>
+    public enum RequestState
+    {
+        Disconnected,
+        Connected,
+        Active
+    }
 }

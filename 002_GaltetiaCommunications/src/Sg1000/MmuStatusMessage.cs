@@ -5,7 +5,6 @@ using System.Linq;
 using log4net;
 using Galtetia.Communications.Model;
 using Peek.Devices.DataCollection.ADR;
-using Peek.Protocol;
 using SG1000ReporterDesktopApplication.Enums;
 
 namespace Galtetia.Communications.Sg1000

@@ -327,7 +327,7 @@ namespace Galtetia.Communications.Sg1000
             var bytePosition = 9;
             for (var intervals = startStateNumber; intervals < startStateNumber + numberOfStates; intervals++)
             {
-                var newInterval = new ReplayLogInterval
+                var newInterval = new ReplayLogInterval(0)
                 {
                     Timestamp = new DateTime(FaultTimestamp.Year,
                         FaultTimestamp.Month,

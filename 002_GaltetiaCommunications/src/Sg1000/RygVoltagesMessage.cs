@@ -5,6 +5,7 @@ namespace Galtetia.Communications.Sg1000
     using System.Threading;
     using Peek.Common;
     using Peek.Devices.DataCollection.ADR;
+    using SG1000ReporterDesktopApplication.Enums;
 
     /// <summary>
     /// Reads red, yellow, green and walk voltages for 16 channels in a single request.

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Peek.Common;
 using Peek.Common.Commands;
-using Peek.Common.Registration;
 using Peek.Devices.DataCollection.ADR;
 using log4net;
 using Galtetia.Communications.Model;

@@ -1,9 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Peek.Common;
-using Peek.Common.Registration;
 using Peek.Devices.DataCollection.ADR;
-using Peek.Protocol;
 using System.IO;
 using Galtetia.Communications.Model;
 

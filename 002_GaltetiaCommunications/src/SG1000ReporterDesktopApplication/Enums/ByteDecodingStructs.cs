@@ -158,6 +158,7 @@ namespace SG1000ReporterDesktopApplication.Enums
     {
         Unknown = 0,
         TS1 = 1,
+        TS2Type8 = 8,
         TS2Type12 = 12,
         TS2Type16 = 16,
     }
@@ -196,6 +197,7 @@ namespace SG1000ReporterDesktopApplication.Enums
         Cvm = 0b1000_0000,
 
         None = 0,
+        PcOptional = None,
     }
 
     public enum FaultStatusByte3
