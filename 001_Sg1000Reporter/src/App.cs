@@ -92,28 +92,28 @@ namespace Sg1000Reporter
         {
             // Settings values are re-parsed from text, so an unusable value falls back: port
             // 10001, timeout 2 seconds.
-            if (!int.TryParse(Properties.Settings.Default.DefaultIpPort.ToString(), out var ipPortInt))
+            if (!int.TryParse(Settings.Default.DefaultIpPort.ToString(), out var ipPortInt))
             {
                 ipPortInt = 10001;
             }
 
-            if (!int.TryParse(Properties.Settings.Default.MessageTimeoutSeconds.ToString(), out var timeoutInt))
+            if (!int.TryParse(Settings.Default.MessageTimeoutSeconds.ToString(), out var timeoutInt))
             {
                 timeoutInt = 2;
             }
 
-            if (!bool.TryParse(Properties.Settings.Default.CommsDebugMode.ToString(), out var debugInt))
+            if (!bool.TryParse(Settings.Default.CommsDebugMode.ToString(), out var debugInt))
             {
                 debugInt = false;
             }
 
-            if (!Enum.TryParse(Properties.Settings.Default.DefaultTransport.ToString(), true, out TransportType transport))
+            if (!Enum.TryParse(Settings.Default.DefaultTransport.ToString(), true, out TransportType transport))
             {
                 // An unrecognised name falls back to the enum's zero value.
                 transport = default(TransportType);
             }
 
-            var dataFolder = Properties.Settings.Default.DataFolder.ToString();
+            var dataFolder = Settings.Default.DataFolder.ToString();
             if (string.IsNullOrEmpty(dataFolder))
             {
                 dataFolder = @"C:\ProgramData\MMUReporter\Data\";
@@ -127,7 +127,7 @@ namespace Sg1000Reporter
 
             return new Sg1000Settings
             {
-                DefaultIpAddress = Properties.Settings.Default.DefaultIpAddress,
+                DefaultIpAddress = Settings.Default.DefaultIpAddress,
                 DefaultIpPort = ipPortInt,
                 MessageTimeoutSeconds = timeoutInt,
                 CommsDebugModeOn = debugInt,
@@ -147,14 +147,14 @@ namespace Sg1000Reporter
             var model = MainWindow.DataContext as Sg1000Device;
             if (model != null)
             {
-                Properties.Settings.Default.DefaultIpAddress = model.Connection.IpAddress;
-                Properties.Settings.Default.DefaultIpPort    = model.Connection.IpPort;
-                Properties.Settings.Default.DefaultTransport = model.Connection.Transport.ToString();
+                Settings.Default.DefaultIpAddress = model.Connection.IpAddress;
+                Settings.Default.DefaultIpPort    = model.Connection.IpPort;
+                Settings.Default.DefaultTransport = model.Connection.Transport.ToString();
             }
 
             // Saves even when no device is bound. Connection values are read before the connection
             // is closed.
-            Properties.Settings.Default.Save();
+            Settings.Default.Save();
             model?.CloseConnectionIfOpen();
         }
 

@@ -109,7 +109,7 @@ namespace Sg1000Reporter
                 vm.ReadSummaryLog();
                 Mouse.OverrideCursor = null;
             },
-            vm => vm != null && ((vm.Connection?.State == SgConnectionState.Listening)||(vm.Connection?.State == SgConnectionState.Connecting)||(vm.Connection?.State == SgConnectionState.Connected)));
+            vm => vm != null && ((vm.Connection?.State == SgConnectionState.Listening)||(vm.Connection?.State == SgConnectionState.Connecting)||(vm.Connection?.State == SgConnectionState.Connected)||(vm.Connection?.IsConnected == true)));
 
         public static ICommand SaveAllEvents =
             new WpfUiRelayCommand<Sg1000Device>("Save All Logs", "Get all event logs from the connected unit and save each as a PDF document",
@@ -133,7 +133,7 @@ namespace Sg1000Reporter
                             // remaining entries are still saved.
                             try
                             {
-                                var eventLog = vm.GetEventLog(logEntry.EventLogIndex);
+                                var eventLog = vm.GetEventLog(logEntry.EventLogIndex, logEntry.FlashBankNumber);
                                 eventLog.AppTitle = App.Title;
                                 eventLog.Brand = App.brandName; 
 
