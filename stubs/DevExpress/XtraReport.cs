@@ -9,8 +9,7 @@ namespace DevExpress.XtraReports.UI
 {
     /// <summary>
     /// A report whose document is the text of its data source, one line per item (its ToString()),
-    /// or per element of each item's DataMember collection, followed by the documents of its
-    /// subreports.
+    /// or per element of each item's DataMember collection.
     /// </summary>
     public class XtraReport
     {
@@ -25,11 +24,6 @@ namespace DevExpress.XtraReports.UI
         public string DataMember { get; set; }
 
         public string DisplayName { get; set; }
-
-        /// <summary>
-        /// The controls placed on the report; AllControls searches them.
-        /// </summary>
-        public IList<object> Controls { get; } = new List<object>();
 
         /// <summary>
         /// Raised at the start of building the document, before the data source is read.
@@ -65,18 +59,15 @@ namespace DevExpress.XtraReports.UI
                 lines.Add(DataSource.ToString());
             }
 
-            foreach (var subreport in AllControls<XRSubreport>().Where(s => s.Report != null))
-            {
-                subreport.Report.CreateDocument();
-                lines.Add(subreport.Report.DocumentText);
-            }
-
             _documentText = string.Join(Environment.NewLine, lines);
         }
 
+        /// <summary>
+        /// The report's controls of type T; the stand-in's reports are plain text and hold none.
+        /// </summary>
         public IEnumerable<T> AllControls<T>()
         {
-            return Controls.OfType<T>().ToList();
+            return Enumerable.Empty<T>();
         }
 
         /// <summary>
