@@ -123,6 +123,10 @@ namespace Sg1000DeviceStandIn
             {
                 // Stopped.
             }
+            catch (InvalidOperationException)
+            {
+                // Stopped before the first accept.
+            }
         }
 
         private void ServeClient(TcpClient client)
@@ -144,6 +148,10 @@ namespace Sg1000DeviceStandIn
             catch (ObjectDisposedException)
             {
                 // The stand-in stopped.
+            }
+            catch (InvalidOperationException)
+            {
+                // The stand-in stopped before the client was served.
             }
             finally
             {
