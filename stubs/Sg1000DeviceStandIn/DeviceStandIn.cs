@@ -119,13 +119,9 @@ namespace Sg1000DeviceStandIn
             {
                 // Stopped.
             }
-            catch (ObjectDisposedException)
-            {
-                // Stopped.
-            }
             catch (InvalidOperationException)
             {
-                // Stopped before the first accept.
+                // Stopped: the listener was disposed, or stopped between two accepts.
             }
         }
 
@@ -145,13 +141,9 @@ namespace Sg1000DeviceStandIn
             {
                 // The client went away or the stand-in stopped.
             }
-            catch (ObjectDisposedException)
-            {
-                // The stand-in stopped.
-            }
             catch (InvalidOperationException)
             {
-                // The stand-in stopped before the client was served.
+                // The stand-in stopped, before or while the client was served.
             }
             finally
             {
