@@ -86,7 +86,7 @@ namespace Sg1000Reporter
         #region Summary Log
         public static ICommand ShowSummaryReport = new WpfUiRelayCommand<Sg1000Device>("Show Summary Report",
             "Get the event log for the currently active fault",
-            vm => ExecuteGetSummaryLog(vm), vm => true);
+            vm => ExecuteGetSummaryLog(vm), vm => vm?.SummaryLog != null);
 
         public static ICommand GetSummaryLog = new WpfUiRelayCommand<Sg1000Device>("Get Summary Log",
             "Get the summary log from the connected unit",
@@ -200,7 +200,7 @@ namespace Sg1000Reporter
                     {
                         MessageBox.Show(vm.DataFolder + " Directory does not exist!");
                     }
-                }, vm => true);
+                }, vm => vm != null);
         #endregion
         public static ICommand GetSettings = new WpfUiRelayCommand<Sg1000Device>("Get Settings Log", "Get the settings ",
            vm =>

@@ -34,8 +34,8 @@ namespace Sg1000Reporter
             {
                 var dataFolder = Sg1000Settings.FromApplicationConfiguration().DataFolder;
                 // Only an EventLogReport whose data source is a sequence of EventLogMessage gets
-                // the text export; First throws if that sequence is empty.
-                var message = (((DocumentSource as Sg1000Reporter.Reports.EventLogReport)?.DataSource) as IEnumerable<EventLogMessage>)?.First();
+                // the text export; an empty sequence falls back to the base export.
+                var message = (((DocumentSource as Sg1000Reporter.Reports.EventLogReport)?.DataSource) as IEnumerable<EventLogMessage>)?.FirstOrDefault();
                 if (message != null)
                 {                    
                     var saveFileDialogService = new SaveFileDialogService
