@@ -152,6 +152,25 @@ namespace Galtetia.Communications.Tests
         }
 
         [Fact]
+        public void SummaryLogStopsAtTheFirmwareLimitOf200()
+        {
+            // 211 logs counted, and an answer for every batch up to 210.
+            var device = ConnectAndPoll(StartUnit(objects =>
+            {
+                objects["17.9"] = new byte[] { 0x00, 0xD3, 0x00, 0x02, 0x01 };
+                for (var start = 23; start <= 210; start += 11)
+                {
+                    objects[$"17.10.0.{start}.11"] = objects["17.10.0.12.11"];
+                }
+            }));
+
+            device.ReadSummaryLog();
+
+            // Batches from 1 to 199: 11 entries, then 4 in each of the 18 others.
+            Assert.Equal(83, device.SummaryLog.SummaryLog.Count);
+        }
+
+        [Fact]
         public void EventLogReadsBothPagesAndTheReplayLogAndExportsText()
         {
             var device = ConnectAndPoll(StartUnit());
@@ -182,6 +201,21 @@ namespace Galtetia.Communications.Tests
         }
 
         [Fact]
+        public void ReplayStatesOfTheSameTimeKeepTheirOrder()
+        {
+            // States 2 and 3 of event log 1 at the time of state 1, 17:42:12.0.
+            const string replay = "17.13.0.0.1.1.5";
+            var device = ConnectAndPoll(StartUnit(objects => objects[replay] = Changed(Changed(objects[replay], 25, 0x0C), 45, 0x0C)));
+
+            device.PollingOn = false;
+            var intervals = device.GetEventLog(1).ReplayLog.Intervals;
+
+            var first = new DateTime(2024, 6, 3, 17, 42, 12);
+            Assert.Equal(new[] { first, first.AddMilliseconds(10), first.AddMilliseconds(20), first.AddSeconds(4) },
+                intervals.Take(4).Select(i => i.Timestamp));
+        }
+
+        [Fact]
         public void DisconnectClosesTheLinkAndStopsPolling()
         {
             var device = ConnectAndPoll(StartUnit());
@@ -196,6 +230,14 @@ namespace Galtetia.Communications.Tests
             Assert.False(device.PollingOn);
             Assert.Null(device.Channel);
             Assert.Equal(RequestState.Disconnected, device.Requesting);
+            Assert.True(device.Connection.CanConnect());
+
+            // A link that is already closed, as by the unit: closing still ends NotConnected.
+            device.Connection.ConnectToIp();
+            Assert.True(WaitFor(() => device.PollingOn), "polling did not start again");
+            device.Connection.Channel.Close();
+            device.CloseConnectionIfOpen();
+            Assert.Equal(SgConnectionState.NotConnected, device.Connection.State);
             Assert.True(device.Connection.CanConnect());
         }
 

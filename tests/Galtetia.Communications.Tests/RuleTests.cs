@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Galtetia.Communications;
 using Galtetia.Communications.Model;
@@ -59,7 +60,11 @@ namespace Galtetia.Communications.Tests
             Assert.Equal('Y', channel.GreenToGreenInhibitSymbol);
             Assert.Equal('Y', channel.RedFailedGyrSymbol);
 
+            var changed = new List<string>();
+            channel.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
             channel.RedDisable = true;
+            Assert.Contains(nameof(ChannelConfiguration.RedDisableSymbol), changed);
+            Assert.Equal('Y', channel.RedDisableSymbol);
             Assert.Equal('y', channel.GreenToGreenInhibitSymbol);
             Assert.Equal('y', channel.RedFailedGyrSymbol);
             Assert.Equal('n', channel.MinYellowDisableSymbol);

@@ -96,6 +96,22 @@ namespace Galtetia.Communications.UsbTests
             Assert.Equal("Not Connected", notifier.Description);
         }
 
+        [Fact]
+        public void UnitWhoseNameGivesNoPortIsNotReported()
+        {
+            _cleanup.Add(() => DeviceNotification.Remove(UnitInterface));
+            // Attached before the notifier starts, under a name without "(COMn)".
+            DeviceNotification.Arrive(UnitInterface, "SG-1000 MMU");
+            var notifier = new UsbSerialPortNotifier();
+            _cleanup.Add(notifier.Dispose);
+            Assert.False(notifier.Present);
+
+            // Arriving with no name at all.
+            DeviceNotification.Arrive(UnitInterface, null);
+            Assert.False(notifier.Present);
+            Assert.Equal("Not Connected", notifier.Description);
+        }
+
         /// <summary>
         /// The unit's serial line: a pseudo-terminal linked as the port's name in the working
         /// folder, where the serial port opens it, joined to the stand-in's TCP port.

@@ -151,6 +151,7 @@ namespace Galtetia.Communications.Model
                 // change notice for RedDisable.
                 if (SetField(ref _redDisable, value))
                 {
+                    OnPropertyChanged("RedDisableSymbol");
                     OnPropertyChanged("MinYellowDisableSymbol");
                     OnPropertyChanged("GreenToGreenInhibitSymbol");
                     OnPropertyChanged("SequenceDisableSymbol");

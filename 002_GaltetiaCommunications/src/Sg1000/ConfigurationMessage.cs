@@ -98,9 +98,9 @@ namespace Galtetia.Communications.Sg1000
                         var yellowFlashRateDisables = data.Data[42] + (data.Data[43] << 8);
                         var greenAsWalks = data.Data[50] + (data.Data[51] << 8);
                         var sequenceDisables = data.Data[66] + (data.Data[67] << 8);
-                        // Replies of 75 bytes or fewer carry only the base fields; the per-channel
+                        // Replies of 107 bytes or fewer carry only the base fields; the per-channel
                         // bits and later sections are then left at their defaults.
-                        if (data.Data.Length > 74)
+                        if (data.Data.Length > 107)
                         {
                             var redFieldCheckEnables = data.Data[74] + (data.Data[75] << 8);
                             var yellowFieldCheckEnables = data.Data[82] + (data.Data[83] << 8);

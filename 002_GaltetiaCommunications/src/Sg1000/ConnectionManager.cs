@@ -201,8 +201,7 @@ namespace Galtetia.Communications.Sg1000
                 if (_channel.Open())
                 {
                     InitializeListenerAndSender();
-                    // State is set to EthernetTcp for both TCP and UDP transports.
-                    State = SgConnectionState.EthernetTcp;
+                    State = _channel is EthernetChannelUdp ? SgConnectionState.EthernetUdp : SgConnectionState.EthernetTcp;
                     ConnectionDescription = $"Ethernet: {IpAddress}: {IpPort}";
                     OnConnected(new EventArgs());
                 }
@@ -222,8 +221,8 @@ namespace Galtetia.Communications.Sg1000
         }
 
         /// <summary>
-        /// Disconnecting is set first so CanDisconnect is false during the close. If the channel is
-        /// already closed, State stays Disconnecting.
+        /// Disconnecting is set first so CanDisconnect is false during the close. A channel that is
+        /// already closed is not closed again, and State still ends NotConnected.
         /// </summary>
         public void CloseConnectionIfOpen()
         {
@@ -233,8 +232,8 @@ namespace Galtetia.Communications.Sg1000
                 if (_channel.IsOpen)
                 {
                     _channel.Close();
-                    State = SgConnectionState.NotConnected;
                 }
+                State = SgConnectionState.NotConnected;
             }  
         }
 

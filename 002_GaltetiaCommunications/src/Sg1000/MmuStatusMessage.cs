@@ -154,10 +154,10 @@ namespace Galtetia.Communications.Sg1000
                     FaultStatusText = "Not in Fault";
                 }
 
-                // The fault word is big-endian (byte 8 high, byte 9 low), while the colour words
-                // below are little-endian (the offset byte is low, the next one high). For
-                // example, bytes 8..9 = 0x01,0x00 gives 0x0100, which is bit 8, so channel 8.
-                var faulted = bytes[9] + (bytes[8] << 8);
+                // The fault word and the colour words are little-endian (the offset byte is low,
+                // the next one high). For example, bytes 8..9 = 0x00,0x01 gives 0x0100, which is
+                // bit 8, so channel 8.
+                var faulted = bytes[FaultsOffset] + (bytes[FaultsOffset + 1] << 8);
                 var reds = bytes[RedsOffset] + (bytes[RedsOffset + 1] << 8);
                 var yellows = bytes[YellowsOffset] + (bytes[YellowsOffset + 1] << 8);
                 var greens = bytes[GreensOffset] + (bytes[GreensOffset + 1] << 8);

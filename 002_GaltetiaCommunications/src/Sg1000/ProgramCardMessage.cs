@@ -263,6 +263,8 @@ namespace Galtetia.Communications.Sg1000
                                                 adrOutput)))))
                     };
                     requestDetailedInformation2.MessageRetries = 0;
+                    requestDetailedInformation2.MessageTimeout = MessageTimeoutSeconds;
+                    requestDetailedInformation2.CancellationTokenSource = this.CancelToken;
 
                     this.OnChannelsRequested(new ProgramCardPageRequestEventArgs
                     {

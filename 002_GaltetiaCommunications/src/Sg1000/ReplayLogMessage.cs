@@ -190,8 +190,8 @@ namespace Galtetia.Communications.Sg1000
         {
             var headerWatch = new System.Diagnostics.Stopwatch();
             headerWatch.Start();
-            // Handlers are attached before sending so a fast reply is not lost. They stay attached
-            // if the wait fails or the reply is a NACK.
+            // Handlers are attached before sending so a fast reply is not lost, and detached again
+            // after a timeout, a NACK or a reply.
             Listener.OnSetupObjectData += Listener_OnSetupObjectData;
             Listener.OnNegack += Listener_OnNegack;
             var data = new AdrByteArray();
@@ -218,6 +218,8 @@ namespace Galtetia.Communications.Sg1000
             if (!_messageReceivedEvent.WaitOne(MessageTimeoutSeconds * 1000))
             {
                 _logger.Warn("No response to request for GetReplayLogInfo object.");
+                Listener.OnSetupObjectData -= Listener_OnSetupObjectData;
+                Listener.OnNegack -= Listener_OnNegack;
                 return false;
             }
 
@@ -225,6 +227,8 @@ namespace Galtetia.Communications.Sg1000
             if (!_responseOk)
             {
                 _logger.Warn($"Unit rejected replay log info request for event log {_eventLogNumber} in flash bank {FlashBankNumber}");
+                Listener.OnSetupObjectData -= Listener_OnSetupObjectData;
+                Listener.OnNegack -= Listener_OnNegack;
                 return false;
             }
 
@@ -305,12 +309,13 @@ namespace Galtetia.Communications.Sg1000
             if (!_messageReceivedEvent.WaitOne(MessageTimeoutSeconds * 1000))
             {
                 _logger.Warn("No response to request for Get Replay Log Data object.");
+                Listener.OnSetupObjectData -= Listener_OnSetupObjectData;
+                Listener.OnNegack -= Listener_OnNegack;
                 return false;
             }
 
-            // Only the data handler is detached here; the NACK handler stays attached after each
-            // batch.
             Listener.OnSetupObjectData -= Listener_OnSetupObjectData;
+            Listener.OnNegack -= Listener_OnNegack;
 
             //Check if response was NACK
             if (!_responseOk)
@@ -342,9 +347,9 @@ namespace Galtetia.Communications.Sg1000
                 //Check to see if timestamps are identical
                 if (newInterval.Timestamp == _previousIntervalTimestamp)
                 {
-                    //Add 10 ms from _previousInterval
-                    Intervals[Intervals.Count - 1].Timestamp = Intervals[Intervals.Count - 1].Timestamp.AddMilliseconds(10);
                     _previousIntervalTimestamp = newInterval.Timestamp;
+                    //Add 10 ms from _previousInterval
+                    newInterval.Timestamp = Intervals[Intervals.Count - 1].Timestamp.AddMilliseconds(10);
                 }
                 else
                 {

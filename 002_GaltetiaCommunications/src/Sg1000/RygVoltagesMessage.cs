@@ -52,16 +52,17 @@ namespace Galtetia.Communications.Sg1000
             var getSerialNumberObjectAccessTime = new System.Diagnostics.Stopwatch();
             getSerialNumberObjectAccessTime.Start();
             _logger.Debug("Requesting object 17.2 RYG Voltages");
+            // Reset before sending so a reply to an earlier call on this instance cannot pass
+            // this wait.
+            _messageReceivedEvent.Reset();
             getRygVoltages.Execute(1);
-            // The event is never reset, so after the first reply any later call on the same
-            // instance passes this wait at once and reads the old data.
             if (!_messageReceivedEvent.WaitOne(MessageTimeoutSeconds * 1000))
             {
                 _logger.Warn("No response to request for ProgramCard object.");
+                Listener.OnSetupObjectData -= Listener_OnSetupObjectData;
                 return false;
             }
 
-            // The handler is detached only when a reply arrives; on a timeout it stays attached.
             Listener.OnSetupObjectData -= Listener_OnSetupObjectData;
             try
             {

@@ -25,6 +25,12 @@ namespace Galtetia.Communications.Sg1000
         private Timer _pollTimer;
         private StatusPollStep _pollStep;
 
+        /// <summary>
+        /// Held by each poll step and by the reads that may run while polling is on and take their
+        /// replies from listener events, so that no poll reply reaches those reads.
+        /// </summary>
+        private readonly object _requestLock = new object();
+
         StreamChannelBase _channel;
 
         /// <summary>
@@ -145,8 +151,8 @@ namespace Galtetia.Communications.Sg1000
                 else
                 {
                     // The timer is stopped before disposal so no further callback gets queued; a
-                    // tick already running can still reach _pollTimer afterwards, which is why
-                    // PollStatus uses ?. when rescheduling.
+                    // tick already queued or running can still reach _pollTimer afterwards, which
+                    // is why PollStatus uses ?. on it.
                     _pollTimer?.Change(-1, -1);
                     _pollTimer?.Dispose();
                     _pollTimer = null;
@@ -609,9 +615,12 @@ namespace Galtetia.Communications.Sg1000
                     CommunicationStatistics = CommunicationStatistics,
                 };
             }
-            if (ProgramCard.ReadMessage())
+            lock (_requestLock)
             {
-                watch.Stop();
+                if (ProgramCard.ReadMessage())
+                {
+                    watch.Stop();
+                }
             }
             Requesting = RequestState.Connected;
         }
@@ -623,9 +632,12 @@ namespace Galtetia.Communications.Sg1000
             // Polling is paused so status requests do not interleave with the multi-part summary
             // log transfer on the same streams, then resumed afterwards.
             PollingOn = false;
-            // The result is ignored; the summary log count comes from whatever LogStatus holds
-            // after this call.
-            GetLogStatus();
+            // Without a log status there is no count to read, so the summary log is left as it was.
+            if (!GetLogStatus())
+            {
+                PollingOn = true;
+                return;
+            }
             if (SummaryLog == null)
             {
                 SummaryLog = new SummaryLogMessage(LogStatus.NumberOfSummaryLogs)
@@ -677,9 +689,12 @@ namespace Galtetia.Communications.Sg1000
             EventLog.InitializeSignalHeads(MmuInfo, Configuration);
 
             watch.Start();
-            if (EventLog.ReadMessage())
+            lock (_requestLock)
             {
-                watch.Stop();
+                if (EventLog.ReadMessage())
+                {
+                    watch.Stop();
+                }
             }
 
             return EventLog;
@@ -812,11 +827,14 @@ namespace Galtetia.Communications.Sg1000
             watch.Start();
             // The timer is paused at the start of the tick because the step's read can take longer
             // than the interval; the next tick is scheduled only after it finishes.
-            _pollTimer.Change(-1, -1);
+            _pollTimer?.Change(-1, -1);
 
             Console.WriteLine("Polling status now...");
 
-            ReadNextStatus();
+            lock (_requestLock)
+            {
+                ReadNextStatus();
+            }
 
             watch.Stop();
 

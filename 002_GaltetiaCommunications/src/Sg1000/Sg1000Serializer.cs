@@ -105,7 +105,7 @@ namespace Galtetia.Communications.Sg1000
                     message = String.Format("Firmware is not the production release. Update unit to {0} before assigning serial number", ExpectedFirmwareVersion);
                     _logger.Info(String.Format("     Unit has FW={0} which does not match expected version {1}", FirmwareInfo.FirmwareVersion, ExpectedFirmwareVersion));
                 }
-                SerialNumber = new SerialNumberMessage { InputStream = Channel.Input, OutputStream = Channel.Output, MessageTimeoutSeconds = MessageTimeoutSeconds, Listener = Listener, Sender = Sender, CancelToken = CancelToken };
+                SerialNumber = new SerialNumberMessage { InputStream = Channel?.Input, OutputStream = Channel?.Output, MessageTimeoutSeconds = MessageTimeoutSeconds, Listener = Listener, Sender = Sender, CancelToken = CancelToken };
                 if (SerialNumber.ReadMessage())
                 {
                     if (!firmwareProblem)

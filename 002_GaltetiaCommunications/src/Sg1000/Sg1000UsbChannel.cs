@@ -96,6 +96,8 @@ namespace Galtetia.Communications.Sg1000
             catch (Exception ex)
             {
                 _logger.Error("Failed to open " + comName, ex);
+                _internalChannel?.Dispose();
+                _internalChannel = null;
                 // The exception text is kept in Description so callers can show why opening
                 // failed.
                 Description = ex.Message;

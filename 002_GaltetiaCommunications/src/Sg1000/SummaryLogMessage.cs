@@ -88,8 +88,12 @@ namespace Galtetia.Communications.Sg1000
                 }
                 Stopwatch timingStopWatch = new Stopwatch();
                 timingStopWatch.Start();
-                // The loop count is taken here, before the clamp to 200 below, so the clamp does
-                // not shorten this read.
+                if (NumberOfSummaryLogs > 200)
+                {
+                    // hard limit of the FW
+                    NumberOfSummaryLogs = 200;
+                }
+                // The loop count is taken after the clamp to 200, so the read stays within it.
                 int maxSummaryLogLines = NumberOfSummaryLogs;
                 const int maxEntriesPerRequest = 11;
 
@@ -99,15 +103,10 @@ namespace Galtetia.Communications.Sg1000
                 // A new collection on each read, so a failed read leaves a partial list and never
                 // mixes in entries from an earlier read.
                 SummaryLog = new ObservableCollection<SummaryLogEntry>();
-                // Handlers are attached for the whole batch loop; the data and negack events both
-                // set the same wait event.
+                // Handlers are attached for the whole batch loop and detached in the finally block;
+                // the data and negack events both set the same wait event.
                 Listener.OnSetupObjectData += Listener_OnSetupObjectData;
                 Listener.OnNegack += Listener_OnNegack;
-                if (NumberOfSummaryLogs > 200)
-                {
-                    // hard limit of the FW
-                    NumberOfSummaryLogs = 200;
-                }
                 while (remainingLogs > 0)
                 {
 
@@ -169,14 +168,17 @@ namespace Galtetia.Communications.Sg1000
                     startIndex += logsToRead;
                     remainingLogs -= logsToRead;
                 }
-                Listener.OnSetupObjectData -= Listener_OnSetupObjectData;
                 return true;
             }
             catch (Exception ex)
             {
                 _logger.Error("Exception in SummaryLogMessage.ReadMessage()", ex);
-                Listener.OnSetupObjectData -= Listener_OnSetupObjectData;
                 return false;
+            }
+            finally
+            {
+                Listener.OnSetupObjectData -= Listener_OnSetupObjectData;
+                Listener.OnNegack -= Listener_OnNegack;
             }
         }
 

@@ -15,11 +15,12 @@ namespace Galtetia.Communications.USB
 
         /// <summary>
         /// Takes the digits inside a trailing "(COMn)", e.g. "USB Serial Device (COM7)" gives 7. A
-        /// name without that pattern makes int.Parse throw FormatException.
+        /// missing name or one without that pattern gives 0, no port.
         /// </summary>
         private static int GetSerialPortFromName(string name)
         {
-            return int.Parse(Regex.Match(name, @".*\(COM(\d+)\)").Groups[1].ToString());
+            var match = Regex.Match(name ?? string.Empty, @".*\(COM(\d+)\)");
+            return match.Success ? int.Parse(match.Groups[1].ToString()) : 0;
         }
 
         /// <summary>
@@ -52,7 +53,7 @@ namespace Galtetia.Communications.USB
 
                 var foundDeviceFriendlyName = string.Empty;
                 // EntryPointNotFoundException leaves the name empty, and the following parse then
-                // throws.
+                // gives 0, no port.
                 try
                 {
                     foundDeviceFriendlyName = deviceInfo.FriendlyName;

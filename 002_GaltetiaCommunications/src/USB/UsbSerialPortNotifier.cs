@@ -140,6 +140,12 @@ namespace Galtetia.Communications.USB
 
             _logger.DebugFormat("Serial port associated with this device: {0}", SerialPort);
 
+            // As in the constructor, no port means no device to report.
+            if (SerialPort <= 0)
+            {
+                return;
+            }
+
             UpdatePresent(true);
         }
 
