@@ -115,10 +115,10 @@ namespace Galtetia.Communications.Sg1000
                 var bytes = statusBytes.Data;
                 // The first 8 bytes are three fault status bytes, then month, day, hour and minute
                 // of the fault, then the event index.
-                var faultedrygs = bytes.Take(8).ToArray();
-                var resultsByte1 = (FaultStatusByte1)faultedrygs.FirstOrDefault();
-                var resultsByte2 = (FaultStatusByte2)faultedrygs[1];
-                var resultsByte3 = (FaultStatusByte3)faultedrygs[2];
+                var faultBytes = bytes.Take(8).ToArray();
+                var resultsByte1 = (FaultStatusByte1)faultBytes.FirstOrDefault();
+                var resultsByte2 = (FaultStatusByte2)faultBytes[1];
+                var resultsByte3 = (FaultStatusByte3)faultBytes[2];
                 SetMmuFaultCode(resultsByte1, resultsByte2, resultsByte3);
                 // InFault is derived from FaultCode, so it depends on SetMmuFaultCode running
                 // first.
@@ -127,7 +127,7 @@ namespace Galtetia.Communications.Sg1000
                 {
                     // A month byte of zero means the unit sent no time for the fault.
                     // DateTime.MinValue then stands for "no timestamp".
-                    if (faultedrygs[3] == 0)
+                    if (faultBytes[3] == 0)
                     {
                         FaultTimestamp = DateTime.MinValue;
                         FaultEventIndex = 0;
@@ -137,12 +137,12 @@ namespace Galtetia.Communications.Sg1000
                         // The reply carries only month, day, hour and minute, so the year is taken
                         // from the local clock. Values outside the calendar range make the
                         // DateTime constructor throw.
-                        FaultTimestamp = new DateTime(DateTime.Today.Year, faultedrygs[3], faultedrygs[4], faultedrygs[5],
-                            faultedrygs[6], 0);
+                        FaultTimestamp = new DateTime(DateTime.Today.Year, faultBytes[3], faultBytes[4], faultBytes[5],
+                            faultBytes[6], 0);
                     }
 
                     // The event index is taken from byte 7 whether or not a timestamp was present.
-                    FaultEventIndex = faultedrygs[7];
+                    FaultEventIndex = faultBytes[7];
                     string faultStatus = Resources.ResourceManager.GetString($"MmuFaultCode_{FaultCode}");
                     FaultStatusText = $"{faultStatus} @ {FaultTimestamp}";
                 }
@@ -166,7 +166,7 @@ namespace Galtetia.Communications.Sg1000
                 // Bit 15 maps to channel 1 and bit 0 to channel 16, so the loop counts the bit
                 // down while the channel counts up. For example, reds = 0x8001 marks channel 1 and
                 // channel 16 red.
-                for (int result = 15, channel = 0; result >= 0; result--, channel++)
+                for (int bit = 15, channel = 0; bit >= 0; bit--, channel++)
                 {
                     // SignalHeads holds exactly NumberOfChannels entries after initialisation.
                     // Stopping here keeps the index in range on units with fewer than 16 channels.
@@ -175,11 +175,11 @@ namespace Galtetia.Communications.Sg1000
                         break;
                     }
 
-                    SignalHeads[channel].Red = (reds & (1 << result)) > 0;
-                    SignalHeads[channel].Yellow = (yellows & (1 << result)) > 0;
-                    SignalHeads[channel].Green = (greens & (1 << result)) > 0;
-                    SignalHeads[channel].Walk = (walks & (1 << result)) > 0;
-                    SignalHeads[channel].Faulted = (faulted & (1 << result)) > 0;
+                    SignalHeads[channel].Red = (reds & (1 << bit)) > 0;
+                    SignalHeads[channel].Yellow = (yellows & (1 << bit)) > 0;
+                    SignalHeads[channel].Green = (greens & (1 << bit)) > 0;
+                    SignalHeads[channel].Walk = (walks & (1 << bit)) > 0;
+                    SignalHeads[channel].Faulted = (faulted & (1 << bit)) > 0;
                     // Every channel carries the unit-wide fault flag, so a channel view can show
                     // the fault without referring back to this message.
                     SignalHeads[channel].MmuInFault = InFault;
@@ -386,7 +386,7 @@ namespace Galtetia.Communications.Sg1000
             IEnumerable<FyaTurn> fyaConfigs, IEnumerable<ChannelConfiguration> configChannels)
         {
             MmuInfo = info;
-            var fyaTurns = configChannels.ToList();
+            var channels = configChannels.ToList();
             var turns = fyaConfigs.ToList();
 
             SignalHeads = new ObservableCollection<SignalChannelStatus>();
@@ -399,7 +399,7 @@ namespace Galtetia.Communications.Sg1000
                     GreenIsYellowArrow = ChannelGreenIsYellowArrow(leftTurnType, channel, turns),
                     YellowIsYellowArrow = ChannelYellowIsYellowArrow(leftTurnType, channel, turns),
                     SolidYellowChannel = ChannelYellowIsSolid(leftTurnType, channel, turns),
-                    GreenIsWalk = ChannelGreenIsWalk(channel, fyaTurns),
+                    GreenIsWalk = ChannelGreenIsWalk(channel, channels),
                     FieldCheckEnable = '-',
                     MultiIndicatorConfiguration = '-'
                 });
@@ -427,7 +427,7 @@ namespace Galtetia.Communications.Sg1000
 
                 case LeftTurnArrowConfig.NEMA_B:
                     {
-                        if (channel == 13 || channel == 14 || channel == 15 || channel == RedsOffset)
+                        if (channel == 13 || channel == 14 || channel == 15 || channel == 16)
                         {
                             // Channels 13 to 16 map to turns 1 to 4 through channel - 12. The same
                             // Single rule applies.
@@ -574,7 +574,7 @@ namespace Galtetia.Communications.Sg1000
                         {
                             turn = true;
                         }
-                        else if (channel == RedsOffset && turnArray[3].Enabled)
+                        else if (channel == 16 && turnArray[3].Enabled)
                         {
                             turn = true;
                         }
@@ -608,7 +608,7 @@ namespace Galtetia.Communications.Sg1000
 
                 case LeftTurnArrowConfig.NEMA_B:
                     {
-                        if (channel == 13 || channel == 14 || channel == 15 || channel == RedsOffset)
+                        if (channel == 13 || channel == 14 || channel == 15 || channel == 16)
                         {
                             turn = turnArray.Single(c => c.Number == channel - 12).Enabled;
                         }
