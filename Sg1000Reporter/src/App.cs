@@ -173,11 +173,9 @@ namespace Sg1000Reporter
 
         public static string GetCopyrightString()
         {
-             var copyright =
-            (Assembly.GetExecutingAssembly()
+            return (Assembly.GetExecutingAssembly()
                .GetCustomAttributes(typeof(AssemblyCopyrightAttribute), false)
                .FirstOrDefault() as AssemblyCopyrightAttribute).Copyright;
-             return copyright;
         }
         #endregion
     }

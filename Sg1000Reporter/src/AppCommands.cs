@@ -193,8 +193,7 @@ namespace Sg1000Reporter
                     // This is checked again because the create above may have failed.
                     if (Directory.Exists(vm.DataFolder))
                     {
-                        string workingfolder = vm.DataFolder;
-                        Process.Start(new ProcessStartInfo { Arguments = workingfolder, FileName = "explorer.exe" });
+                        Process.Start(new ProcessStartInfo { Arguments = vm.DataFolder, FileName = "explorer.exe" });
                     }
                     else
                     {

@@ -163,7 +163,7 @@ namespace Galtetia.Communications.Model
         {
             // Both counts zero is not possible here because one was just incremented; for example
             // 1 timeout and 3 responses gives 25.
-            PercentFailed = ((double)(Timeouts) / (double)(Timeouts + Responses)) * 100.0;
+            PercentFailed = ((double)Timeouts / (Timeouts + Responses)) * 100.0;
         }
     }
 }

@@ -71,8 +71,7 @@ namespace Galtetia.Communications.Sg1000
                             new AdrObjectId<MmuNodes>(MmuNodes.Configuration, data))
                 };
                 getConfig.MessageRetries = 0;
-                var getConfigTask = getConfig;
-                if (ExecuteTaskWithRetries(getConfigTask, 3))
+                if (ExecuteTaskWithRetries(getConfig, 3))
                 {
                     try
                     {
@@ -195,7 +194,7 @@ namespace Galtetia.Communications.Sg1000
                     }
                 }
 
-                _logger.Warn($"AcVoltagesMessage.ReadMessage: Request did not return success. Task State: {getConfigTask.Info.Status}");
+                _logger.Warn($"AcVoltagesMessage.ReadMessage: Request did not return success. Task State: {getConfig.Info.Status}");
                 return false;
            }
            catch (Exception e)

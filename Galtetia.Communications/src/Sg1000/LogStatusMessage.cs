@@ -78,8 +78,8 @@ namespace Galtetia.Communications.Sg1000
                     {
                         // Counts are two-byte big-endian values: bytes 0x01, 0x2C give 300. Fewer
                         // than five bytes throws and is caught below.
-                        NumberOfSummaryLogs = ((int)byteArray.Data[0] << 8) + byteArray.Data[1];
-                        NumberOfEventLogs = ((int)byteArray.Data[2] << 8) + byteArray.Data[3];
+                        NumberOfSummaryLogs = (byteArray.Data[0] << 8) + byteArray.Data[1];
+                        NumberOfEventLogs = (byteArray.Data[2] << 8) + byteArray.Data[3];
                         // Any non-zero byte counts as available.
                         ReplayLogAvailable = (byteArray.Data[4] > 0);
                         return true;

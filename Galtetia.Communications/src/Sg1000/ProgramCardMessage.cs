@@ -228,7 +228,7 @@ namespace Galtetia.Communications.Sg1000
                 allChannelsReceived = this.ParseProgramCardChannels(startChannel, numberOfChannels, this._responseData, 7, 8);
 
                 // HY CMU 1 - 12
-                int hyBytes = ((int) _responseData[103] + ((int) _responseData[104] << 8));
+                int hyBytes = (_responseData[103] + (_responseData[104] << 8));
 
                 byte hy1Word = this._responseData[111];
                 // Min Timer bits 1-4
@@ -422,8 +422,7 @@ namespace Galtetia.Communications.Sg1000
                     compatChannelBit--;
                 }
 
-                var localChannel = channel;
-                returnList.Add(localChannel);
+                returnList.Add(channel);
 
                 currentChannel++;
                 // Go to next amount of bytes

@@ -41,8 +41,7 @@ namespace Galtetia.Communications.Sg1000
             {
                 // Each channel is cloned, so later changes to the source collection do not alter
                 // this snapshot.
-                var localChannel = channel.Clone(false);
-                this.SignalHeads.Add(localChannel);
+                this.SignalHeads.Add(channel.Clone(false));
             }
         }
     

@@ -293,7 +293,6 @@ namespace Galtetia.Communications.Sg1000
             getReplayLogData.MessageRetries = 0;
             getReplayLogData.MessageTimeout = MessageTimeoutSeconds;
             getReplayLogData.CancellationTokenSource = CancelToken;
-            var getLogDataTask = getReplayLogData;
 
 
 
@@ -304,7 +303,7 @@ namespace Galtetia.Communications.Sg1000
             getLogHeaderTime.Start();
             _logger.Debug($"Requesting object 17.13 Replay Log data: flashBank:{FlashBankNumber} eventLogNumber:{EventLogNumber} startState: {startStateNumber} numberOfStates: {numberOfStates}");
             _messageReceivedEvent.Reset();
-            getLogDataTask.Execute(1);
+            getReplayLogData.Execute(1);
             //Give response max MessageTimeoutSeconds to return data
             if (!_messageReceivedEvent.WaitOne(MessageTimeoutSeconds * 1000))
             {

@@ -104,11 +104,10 @@ namespace Galtetia.Communications.Sg1000
 
         public override string ToString()
         {
-            var retVal = $"V-Red: {string.Join("  ", RedVoltages)}{Environment.NewLine}" +
-                         $"V-Yel: {string.Join("  ", YellowVoltages)}{Environment.NewLine}" +
-                         $"V-Grn: {string.Join("  ", GreenVoltages)}{Environment.NewLine}" +
-                         $"V-Wk: {string.Join("  ", WalkVoltages)}";
-            return retVal;
+            return $"V-Red: {string.Join("  ", RedVoltages)}{Environment.NewLine}" +
+                   $"V-Yel: {string.Join("  ", YellowVoltages)}{Environment.NewLine}" +
+                   $"V-Grn: {string.Join("  ", GreenVoltages)}{Environment.NewLine}" +
+                   $"V-Wk: {string.Join("  ", WalkVoltages)}";
         }
     }
 }

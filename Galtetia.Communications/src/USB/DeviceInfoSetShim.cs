@@ -65,9 +65,7 @@ namespace Galtetia.Communications.USB
 
                 _logger.DebugFormat("First device with ClassGuid matching {0} found. Friendly name: {1}", deviceClassGuid, foundDeviceFriendlyName);
 
-                var serialPort = GetSerialPortFromName(foundDeviceFriendlyName);
-
-                return serialPort;
+                return GetSerialPortFromName(foundDeviceFriendlyName);
             }
         }
 
