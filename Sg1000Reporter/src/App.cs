@@ -102,9 +102,9 @@ namespace Sg1000Reporter
                 timeoutInt = 2;
             }
 
-            if (!bool.TryParse(Settings.Default.CommsDebugMode.ToString(), out var debugInt))
+            if (!bool.TryParse(Settings.Default.CommsDebugMode.ToString(), out var debugModeOn))
             {
-                debugInt = false;
+                debugModeOn = false;
             }
 
             if (!Enum.TryParse(Settings.Default.DefaultTransport.ToString(), true, out TransportType transport))
@@ -130,7 +130,7 @@ namespace Sg1000Reporter
                 DefaultIpAddress = Settings.Default.DefaultIpAddress,
                 DefaultIpPort = ipPortInt,
                 MessageTimeoutSeconds = timeoutInt,
-                CommsDebugModeOn = debugInt,
+                CommsDebugModeOn = debugModeOn,
                 DefaultTransportType = transport,
                 DataFolder = dataFolder
             };

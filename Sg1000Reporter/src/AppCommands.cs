@@ -284,11 +284,11 @@ namespace Sg1000Reporter
             return report;
         }
 
-        private static SummaryLogReport CreateSummaryLogReport(SummaryLogMessage thisEvent)
+        private static SummaryLogReport CreateSummaryLogReport(SummaryLogMessage summaryLog)
         {
             var report = new SummaryLogReport();
             // The summary message is wrapped in a one-item list, as for the event log report.
-            var dataSource = new List<Galtetia.Communications.Sg1000.SummaryLogMessage> { thisEvent };
+            var dataSource = new List<Galtetia.Communications.Sg1000.SummaryLogMessage> { summaryLog };
             report.DataSource = dataSource;
 
             report.CreateDocument();

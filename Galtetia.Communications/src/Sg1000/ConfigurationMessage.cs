@@ -194,12 +194,12 @@ namespace Galtetia.Communications.Sg1000
                     }
                 }
 
-                _logger.Warn($"AcVoltagesMessage.ReadMessage: Request did not return success. Task State: {getConfig.Info.Status}");
+                _logger.Warn($"ConfigurationMessage.ReadMessage: Request did not return success. Task State: {getConfig.Info.Status}");
                 return false;
            }
            catch (Exception e)
            {
-                _logger.Error("AcVoltagesMessage.ReadMessage exception", e);
+                _logger.Error("ConfigurationMessage.ReadMessage exception", e);
                 return false;
            }
           

@@ -42,19 +42,19 @@ namespace Galtetia.Communications.Sg1000
                 Stopwatch stopwatch = new Stopwatch();
                 stopwatch.Start();
                 var adrData = new AdrByteArray();
-                var readUtils = new AdrGetObjectTask(Listener, Sender)
+                var getDc = new AdrGetObjectTask(Listener, Sender)
                 {
                     Setting = new AdrObjectId<BaseNodes>(BaseNodes.Mmu, new AdrObjectId<MmuNodes>(MmuNodes.DCVoltages, adrData))
                 };
                 // Zero retries means a single attempt, so any status other than Done counts as a
                 // timeout in the statistics.
-                readUtils.MessageRetries = 0;
-                readUtils.MessageTimeout = MessageTimeoutSeconds;
-                readUtils.CancellationTokenSource = CancelToken;
+                getDc.MessageRetries = 0;
+                getDc.MessageTimeout = MessageTimeoutSeconds;
+                getDc.CancellationTokenSource = CancelToken;
 
                 _logger.Debug("Requesting object 17.4 DC Voltages");
-                readUtils.Execute(1);
-                if (readUtils.Info.Status == TaskStatus.Done)
+                getDc.Execute(1);
+                if (getDc.Info.Status == TaskStatus.Done)
                 {
                     // The stopwatch stops only on success, so the recorded time covers the request
                     // and reply and leaves out parsing.
@@ -87,7 +87,7 @@ namespace Galtetia.Communications.Sg1000
                 else
                 {
                     CommunicationStatistics?.MessageTimeout();
-                    _logger.Debug($"Method: ReadDCVoltages - Could not read message: TaskStatus = {readUtils.Info.Status}");
+                    _logger.Debug($"Method: ReadDCVoltages - Could not read message: TaskStatus = {getDc.Info.Status}");
                     return false;
                 }
             }

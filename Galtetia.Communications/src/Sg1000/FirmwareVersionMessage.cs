@@ -163,7 +163,7 @@ namespace Galtetia.Communications.Sg1000
             bool succeeds = false;
 
             string[] firmwareParts = firmwareVersionInfo.Split('-');
-            string[] prelimParts = firmwareParts[0].Split('.');
+            string[] versionParts = firmwareParts[0].Split('.');
 
 
 
@@ -174,10 +174,10 @@ namespace Galtetia.Communications.Sg1000
             // Expects at least four dot-separated fields, the first a one-character prefix and the
             // last at least three digits; shorter input throws rather than returning false. For
             // "B2.2.2.30003" this gives top 2, bottom 2, brand 2, release 300.
-            if (int.TryParse(prelimParts[0].Substring(1), out topLine)
-                && int.TryParse(prelimParts[1], out bottomLine)
-                && int.TryParse(prelimParts[2], out brandNumber)
-                && int.TryParse(prelimParts[3].Substring(0, 3), out releaseNumber))
+            if (int.TryParse(versionParts[0].Substring(1), out topLine)
+                && int.TryParse(versionParts[1], out bottomLine)
+                && int.TryParse(versionParts[2], out brandNumber)
+                && int.TryParse(versionParts[3].Substring(0, 3), out releaseNumber))
             {
                 VoltageTop = topLine;
                 VoltageBottom = bottomLine;
@@ -196,11 +196,11 @@ namespace Galtetia.Communications.Sg1000
 
                 // Trimming happens after the release digits were taken, so leading whitespace in
                 // the last field would already have broken the release parse.
-                prelimParts[3] = prelimParts[3].Trim();
+                versionParts[3] = versionParts[3].Trim();
                 //Check if Prerelease
-                if (prelimParts[3].Length > 3)
+                if (versionParts[3].Length > 3)
                 {
-                    PrereleaseTag = prelimParts[3].Substring(3, prelimParts[3].Length - 3);
+                    PrereleaseTag = versionParts[3].Substring(3, versionParts[3].Length - 3);
                     IsProduction = false;
                     VersionMessage = "This is not a production release of firmware.";
                 }

@@ -480,8 +480,8 @@ namespace Galtetia.Communications.Sg1000
         {
             // Returns false when the channel has no configuration entry. SingleOrDefault throws if
             // two entries share a channel number.
-            var guiChannel = configs.SingleOrDefault(c => c.ChannelNumber == channel);
-            return guiChannel != null && guiChannel.GreenAsWalk;
+            var channelConfig = configs.SingleOrDefault(c => c.ChannelNumber == channel);
+            return channelConfig != null && channelConfig.GreenAsWalk;
         }
 
         public bool ChannelYellowIsYellowArrow(LeftTurnArrowConfig turnConfig, int channel, IEnumerable<FyaTurn> turnConfigs)

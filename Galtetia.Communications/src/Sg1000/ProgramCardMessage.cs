@@ -293,14 +293,14 @@ namespace Galtetia.Communications.Sg1000
                     }
                 }
 
-                int byteIndex = 1;
+                int channelNumber = 1;
                 // Channel 1 maps to bit 15 and channel 16 to bit 0 of hyBytes, so a TS1 card only
                 // ever reads bits 15 down to 4.
-                for (int testChannel = 15; byteIndex <= allChannelsReceived.Count; testChannel--)
+                for (int bit = 15; channelNumber <= allChannelsReceived.Count; bit--)
                 {
-                    allChannelsReceived[byteIndex - 1].MinYellowDisable = (hyBytes & (1 << testChannel)) > 0;
+                    allChannelsReceived[channelNumber - 1].MinYellowDisable = (hyBytes & (1 << bit)) > 0;
 
-                    byteIndex++;
+                    channelNumber++;
                 }
 
                 Channels = allChannelsReceived;

@@ -160,7 +160,7 @@ namespace Galtetia.Communications.Sg1000
             }
             catch (Exception exception) //Catch any unexpected problems
             {
-                _logger.Error("Exception in ReplayLogMessage.ReadData", exception);
+                _logger.Error("Exception in ReplayLogMessage.ReadMessage", exception);
                 return false;
             }
             return true;
@@ -299,8 +299,8 @@ namespace Galtetia.Communications.Sg1000
             Listener.OnSetupObjectData += Listener_OnSetupObjectData;
             Listener.OnNegack += Listener_OnNegack;
 
-            var getLogHeaderTime = new System.Diagnostics.Stopwatch();
-            getLogHeaderTime.Start();
+            var getLogDataTime = new System.Diagnostics.Stopwatch();
+            getLogDataTime.Start();
             _logger.Debug($"Requesting object 17.13 Replay Log data: flashBank:{FlashBankNumber} eventLogNumber:{EventLogNumber} startState: {startStateNumber} numberOfStates: {numberOfStates}");
             _messageReceivedEvent.Reset();
             getReplayLogData.Execute(1);
@@ -329,7 +329,7 @@ namespace Galtetia.Communications.Sg1000
             }
             // Process Replay log data format and update replay log intervals
             var bytePosition = 9;
-            for (var intervals = startStateNumber; intervals < startStateNumber + numberOfStates; intervals++)
+            for (var state = startStateNumber; state < startStateNumber + numberOfStates; state++)
             {
                 var newInterval = new ReplayLogInterval(0)
                 {

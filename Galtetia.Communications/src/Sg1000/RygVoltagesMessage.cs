@@ -49,8 +49,8 @@ namespace Galtetia.Communications.Sg1000
             getRygVoltages.CancellationTokenSource = CancelToken;
             Listener.OnSetupObjectData += Listener_OnSetupObjectData;
 
-            var getSerialNumberObjectAccessTime = new System.Diagnostics.Stopwatch();
-            getSerialNumberObjectAccessTime.Start();
+            var getRygVoltagesTime = new System.Diagnostics.Stopwatch();
+            getRygVoltagesTime.Start();
             _logger.Debug("Requesting object 17.2 RYG Voltages");
             // Reset before sending so a reply to an earlier call on this instance cannot pass
             // this wait.
@@ -58,7 +58,7 @@ namespace Galtetia.Communications.Sg1000
             getRygVoltages.Execute(1);
             if (!_messageReceivedEvent.WaitOne(MessageTimeoutSeconds * 1000))
             {
-                _logger.Warn("No response to request for ProgramCard object.");
+                _logger.Warn("No response to request for RygVoltages object.");
                 Listener.OnSetupObjectData -= Listener_OnSetupObjectData;
                 return false;
             }

@@ -87,17 +87,17 @@ namespace Galtetia.Communications.Sg1000
             var serialNumber = new AdrByteArray();
             serialNumber.Data = Encoding.ASCII.GetBytes(SerialNumber);
 
-            var getSerialNumber = new AdrSetObjectTask(Listener, Sender)
+            var setSerialNumber = new AdrSetObjectTask(Listener, Sender)
             {
                 Setting = new AdrObjectId<BaseNodes>(
                     BaseNodes.SerialNumber, new AdrObjectId<SerialNumberNodes>(
                         SerialNumberNodes.SerialNumber, serialNumber))
             };
 
-            getSerialNumber.MessageTimeout = MessageTimeoutSeconds;
-            getSerialNumber.MessageRetries = 0;
-            getSerialNumber.CancellationTokenSource = CancelToken;
-            if (ExecuteTaskWithRetries(getSerialNumber, 3))
+            setSerialNumber.MessageTimeout = MessageTimeoutSeconds;
+            setSerialNumber.MessageRetries = 0;
+            setSerialNumber.CancellationTokenSource = CancelToken;
+            if (ExecuteTaskWithRetries(setSerialNumber, 3))
             {
                 // Reads back the buffer that was sent, not a reply from the unit, so this only
                 // re-decodes the value that was written.
@@ -115,7 +115,7 @@ namespace Galtetia.Communications.Sg1000
             }
             else
             {
-                _logger.Warn($"Method: SendSerialNumber failed - Task State: {getSerialNumber.Info.Status}");
+                _logger.Warn($"Method: SendSerialNumber failed - Task State: {setSerialNumber.Info.Status}");
                 return false;
             }
         }

@@ -38,8 +38,8 @@ namespace Galtetia.Communications.USB
             _notifier.DeviceRemoveComplete += HandleRemovalNotification;
 
             // Check to see if any device was attached
-            var deviceJustForIdQuery = string.Format(CultureInfo.InvariantCulture,@"VID_{0:X4}&PID_{1:X4}", vendorId, productId);
-            var portNumber = _deviceInfo.GetSerialPortForFirstAttachedDevice(new Guid("4D36E978-E325-11CE-BFC1-08002BE10318"), deviceJustForIdQuery);
+            var vendorAndProduct = string.Format(CultureInfo.InvariantCulture,@"VID_{0:X4}&PID_{1:X4}", vendorId, productId);
+            var portNumber = _deviceInfo.GetSerialPortForFirstAttachedDevice(new Guid("4D36E978-E325-11CE-BFC1-08002BE10318"), vendorAndProduct);
             // A port number of zero or less means no device is attached. Present then stays false
             // and SerialPort stays 0.
             if (portNumber <= 0)

@@ -27,13 +27,13 @@ namespace Sg1000Reporter.Views
 
         private void BrowseFolder(object sender, RoutedEventArgs e)
         {
-            var txtFrom = new System.Windows.Forms.FolderBrowserDialog();
+            var folderDialog = new System.Windows.Forms.FolderBrowserDialog();
             // Seeding SelectedPath means a cancelled dialog writes the current text back
             // unchanged.
-            txtFrom.SelectedPath = DataFolderName.Text;
-            txtFrom.Description = "Select the folder where log files are saved." + Environment.NewLine + "The current folder is: " + DataFolderName.Text;
-            txtFrom.ShowDialog();
-            DataFolderName.Text = txtFrom.SelectedPath; 
+            folderDialog.SelectedPath = DataFolderName.Text;
+            folderDialog.Description = "Select the folder where log files are saved." + Environment.NewLine + "The current folder is: " + DataFolderName.Text;
+            folderDialog.ShowDialog();
+            DataFolderName.Text = folderDialog.SelectedPath; 
         }
 
         private void ShowEula(object sender, RoutedEventArgs e)
