@@ -180,8 +180,6 @@ namespace Galtetia.Communications.Sg1000
             return response;
         }
 
-        #region "NewMethodToGetReplayLog"
-
         /// <summary>
         /// Reads the header. Header bytes from 9 on hold the state count, log size, channel count,
         /// and, if the size is non-zero, the fault time, fault type and the channels in fault.
@@ -570,7 +568,6 @@ namespace Galtetia.Communications.Sg1000
         private int _numberOfChannels;
         private DateTime _faultTimestamp;
         private MmuEventType _faultType;
-        #endregion
 
         public int EventLogNumber
         {

@@ -142,18 +142,18 @@ namespace Galtetia.Communications.Sg1000
                 {
                     if (_pollTimer == null)
                     {
-                        _pollTimer = new Timer(new TimerCallback(PollStatus));
+                        _pollTimer = new Timer(PollStatus);
                     }
                     // Fires once after 10 ms with no period; every following tick is rescheduled
                     // by PollStatus itself, so ticks never overlap.
-                    _pollTimer.Change(10, -1);
+                    _pollTimer.Change(10, Timeout.Infinite);
                 }
                 else
                 {
                     // The timer is stopped before disposal so no further callback gets queued; a
                     // tick already queued or running can still reach _pollTimer afterwards, which
                     // is why PollStatus uses ?. on it.
-                    _pollTimer?.Change(-1, -1);
+                    _pollTimer?.Change(Timeout.Infinite, Timeout.Infinite);
                     _pollTimer?.Dispose();
                     _pollTimer = null;
                 }
@@ -827,7 +827,7 @@ namespace Galtetia.Communications.Sg1000
             watch.Start();
             // The timer is paused at the start of the tick because the step's read can take longer
             // than the interval; the next tick is scheduled only after it finishes.
-            _pollTimer?.Change(-1, -1);
+            _pollTimer?.Change(Timeout.Infinite, Timeout.Infinite);
 
             Console.WriteLine("Polling status now...");
 
@@ -865,7 +865,7 @@ namespace Galtetia.Communications.Sg1000
                     waitTime = 1;
                 }
 
-                _pollTimer?.Change(waitTime, -1);
+                _pollTimer?.Change(waitTime, Timeout.Infinite);
             }
             else
             {

@@ -142,7 +142,7 @@ namespace Galtetia.Communications.Sg1000
                             _logger.Debug("Summary Log retrieved");
                             // Entries start after a 6-byte header and take 11 bytes each; for
                             // example a 50-byte reply gives records at offsets 6, 17, 28 and 39.
-                            for (int n = 6; n < _responseData.Length; n += 11)
+                            for (int n = 6; n < _responseData.Length; n += SummaryLogEntry.RecordLength)
                             {
                                 var entry = new SummaryLogEntry();
                                 if (!entry.ParseData(_responseData, n))
