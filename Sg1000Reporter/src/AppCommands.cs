@@ -163,7 +163,7 @@ namespace Sg1000Reporter
                     }
 
                     var summaryLog = CreateSummaryLogReport(vm.SummaryLog);
-                    summaryLog.DisplayName = vm.SummaryLog.DefaultFileName.ToString();
+                    summaryLog.DisplayName = vm.SummaryLog.DefaultFileName;
                     var dataFilename = $"{vm.DataFolder}{vm.SummaryLog.DefaultFileName}.pdf";
                     summaryLog.ExportToPdf(dataFilename);
 
@@ -226,7 +226,7 @@ namespace Sg1000Reporter
             evt.Brand = App.brandName;
 
             var report = CreateEventLogReport(evt);
-            report.DisplayName = evt.DefaultFileName.ToString();
+            report.DisplayName = evt.DefaultFileName;
 
             var view = new Views.EventLog();
             view.eventslogs.DocumentSource = report;
@@ -249,7 +249,7 @@ namespace Sg1000Reporter
             sumLog.Brand = App.brandName;
 
             var report = CreateSummaryLogReport(vm.SummaryLog);
-            report.DisplayName = vm.SummaryLog.DefaultFileName.ToString();
+            report.DisplayName = vm.SummaryLog.DefaultFileName;
 
             var view = new Views.EventLog();
             view.eventslogs.DocumentSource = report;

@@ -27,7 +27,7 @@ namespace Galtetia.Communications.Sg1000
     {
         private bool _responseOk;
         private byte[] _responseData;
-        private readonly ILog _logger = LogManager.GetLogger((typeof(ReplayLogMessage)));
+        private readonly ILog _logger = LogManager.GetLogger(typeof(ReplayLogMessage));
         private ManualResetEvent _messageReceivedEvent = new ManualResetEvent(false);
         private DateTime _previousIntervalTimestamp;
 

@@ -12,7 +12,7 @@ namespace Galtetia.Communications.Sg1000
     /// </summary>
     public class RygVoltagesMessage : Sg1000MessageBase
     {
-        private readonly log4net.ILog _logger = log4net.LogManager.GetLogger((typeof(RygVoltagesMessage)));
+        private readonly log4net.ILog _logger = log4net.LogManager.GetLogger(typeof(RygVoltagesMessage));
 
         private byte[] _responseData;
         private ManualResetEvent _messageReceivedEvent = new ManualResetEvent(false);

@@ -11,7 +11,7 @@ namespace Galtetia.Communications.Sg1000
     /// </summary>
     public class SerialNumberMessage : Sg1000MessageBase
     {
-        private readonly ILog _logger = LogManager.GetLogger((typeof(SerialNumberMessage)));
+        private readonly ILog _logger = LogManager.GetLogger(typeof(SerialNumberMessage));
 
         private string _serialNumber;
 

@@ -79,17 +79,15 @@ namespace Galtetia.Communications.USB
             {
                 foreach (var deviceInfo in deviceInfoSet.GetDevices())
                 {
+                    if (deviceInfoSet.HasInterface())
                     {
-                        if (deviceInfoSet.HasInterface())
+                        // SingleOrDefault throws if more than one interface of a device has
+                        // the same path.
+                        var foundInterface = deviceInfoSet.GetDeviceInterfaceData(deviceInfo)
+                            .Where(x => string.Equals(x.DevicePath, deviceInterface.Name, StringComparison.OrdinalIgnoreCase)).SingleOrDefault();
+                        if (foundInterface != null)
                         {
-                            // SingleOrDefault throws if more than one interface of a device has
-                            // the same path.
-                            var foundInterface = deviceInfoSet.GetDeviceInterfaceData(deviceInfo)
-                                .Where(x => string.Equals(x.DevicePath, deviceInterface.Name, StringComparison.OrdinalIgnoreCase)).SingleOrDefault();
-                            if (foundInterface != null)
-                            {
-                                return deviceInfo.FriendlyName;
-                            }
+                            return deviceInfo.FriendlyName;
                         }
                     }
                 }
